@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Management;
 using Microsoft.Win32;
+using ScanClient;
 
 /// <summary>
 /// Reads a snapshot of services, drivers, processes and installed programs once, then matches every

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using ScanClient;
 
 internal sealed class CheckerWindow : Form
 {
@@ -259,7 +260,7 @@ internal sealed class CheckerWindow : Form
                 throw new InvalidOperationException("Overview did not render.");
             // The overview image is written before switching tabs. The anti-cheat tab gets its own
             // file named after the preview path.
-            await using (var file = File.Create(path)) await view.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, file);
+            using (var file = File.Create(path)) await view.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, file);
             await view.ExecuteScriptAsync("document.querySelector('[data-tab=hardware]').click()");
             if (await view.ExecuteScriptAsync("document.querySelectorAll('#cards .card').length") != "9")
                 throw new InvalidOperationException("Hardware report did not render.");
@@ -269,7 +270,7 @@ internal sealed class CheckerWindow : Form
             await view.ExecuteScriptAsync("document.querySelector('[data-tab=anticheats]').click()");
             if (await view.ExecuteScriptAsync("document.querySelectorAll('#anticheats .anticheat-card').length") != "6")
                 throw new InvalidOperationException("Anticheat tab did not render.");
-            await using (var file = File.Create(Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path) + ".anticheats.png")))
+            using (var file = File.Create(Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path) + ".anticheats.png")))
                 await view.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, file);
             await view.ExecuteScriptAsync("document.querySelector('[data-tab=components]').click()");
             if (await view.ExecuteScriptAsync("document.querySelectorAll('#cards .card').length") != "4")
@@ -312,7 +313,7 @@ internal sealed class CheckerWindow : Form
         var path = Path.Combine(folder.FullName, "MicrosoftEdgeWebview2Setup.exe");
         try
         {
-            await using (var file = File.Create(path))
+            using (var file = File.Create(path))
             using (var resource = Resource("webview2-setup.exe"))
                 await resource.CopyToAsync(file);
             using var installer = Process.Start(new ProcessStartInfo(path, "/silent /install") { UseShellExecute = false }) ?? throw new InvalidOperationException("Windows did not start the WebView2 installer.");
