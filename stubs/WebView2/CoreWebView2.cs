@@ -167,6 +167,8 @@ public class CoreWebView2
             Directory.CreateDirectory(Path.GetDirectoryName(preferences)!);
             File.WriteAllText(preferences, """{"translate":{"enabled":false}}""");
         }
+        // The flags are those Chromium needs here, as root on a closed network; --test-type keeps
+        // its warning about --no-sandbox off the page.
         var browser = Process.Start(new ProcessStartInfo(environment.Browser, string.Join(" ",
             $"--app=data:text/html, --user-data-dir=\"{environment.UserDataFolder}\" --remote-debugging-address=127.0.0.1 --remote-debugging-port=0",
             $"--window-position={bounds.X},{bounds.Y} --window-size={bounds.Width},{bounds.Height}",
