@@ -62,7 +62,7 @@ public class ManagementObjectSearcher(ManagementScope scope, ObjectQuery query) 
             var properties = row.EnumerateObject().ToDictionary(property => property.Name, property => Value(property.Value), StringComparer.OrdinalIgnoreCase);
             // WMI compares strings in a WHERE clause without regard to case.
             if (match.Groups["property"].Success &&
-                !string.Equals(Convert.ToString(properties.TryGetValue(match.Groups["property"].Value, out var value) ? value : null), match.Groups["value"].Value, StringComparison.OrdinalIgnoreCase))
+                !string.Equals(Convert.ToString(new ManagementObject(properties)[match.Groups["property"].Value]), match.Groups["value"].Value, StringComparison.OrdinalIgnoreCase))
                 continue;
             rows.Add(new(columns is ["*"] ? properties : properties
                 .Where(property => columns.Contains(property.Key, StringComparer.OrdinalIgnoreCase))
