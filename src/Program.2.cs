@@ -6,7 +6,7 @@ internal static class Diagnostics
 
     internal static string[] ReadSystem()
     {
-        var current = Query("Win32_OperatingSystem", "Caption, OSArchitecture, BuildNumber, FreePhysicalMemory",
+        var operatingSystem = Query("Win32_OperatingSystem", "Caption, OSArchitecture, BuildNumber, FreePhysicalMemory",
             row => new[] { Field(row, "Caption"), Field(row, "OSArchitecture"), Field(row, "BuildNumber"), Capacity(row["FreePhysicalMemory"], 1_048_576) }).First();
         var cpu = Query("Win32_Processor", "Name", row => Field(row, "Name"));
         var gpu = Query("Win32_VideoController", "Name", row => Field(row, "Name"));
@@ -23,20 +23,20 @@ internal static class Diagnostics
         // entries, then the four component entries.
         return new[]
         {
-            $"{current[0]} · {current[1]} · {current[2]}",
-            Join(cpu), Join(gpu), Join(ram), current[3], Join(disk),
+            $"{operatingSystem[0]} · {operatingSystem[1]} · {operatingSystem[2]}",
+            Join(cpu), Join(gpu), Join(ram), operatingSystem[3], Join(disk),
             Join(motherboard), Join(bios), Join(virtualization)
-        }.Concat(ReadProtection(current[2])).Concat(ReadComponents()).ToArray();
+        }.Concat(ReadProtection(operatingSystem[2])).Concat(ReadComponents()).ToArray();
     }
 
     private static string[] ReadProtection(string build)
     {
-        var virtualizationRunning = OptionalStatus(() => Query(
+        var memoryIntegrity = OptionalStatus(() => Query(
             "Win32_DeviceGuard", "SecurityServicesRunning",
             row => row["SecurityServicesRunning"] is uint[] services
                 ? services.Contains(2u) ? "Работает" : "Не работает" : Unknown,
             @"root\Microsoft\Windows\DeviceGuard").FirstOrDefault());
-        var memoryIntegrity = OptionalStatus(() => Query(
+        var virtualizationBasedSecurity = OptionalStatus(() => Query(
             "Win32_DeviceGuard", "VirtualizationBasedSecurityStatus",
             row => RegistryState(row["VirtualizationBasedSecurityStatus"], "Выключено", "Включено, не запущено", "Работает"),
             @"root\Microsoft\Windows\DeviceGuard").FirstOrDefault());
@@ -48,12 +48,12 @@ internal static class Diagnostics
             "MSFT_MpComputerStatus", "IsTamperProtected",
             row => State(row["IsTamperProtected"]),
             @"root\Microsoft\Windows\Defender").FirstOrDefault());
-        var containerFeature = OptionalStatus(() => Query(
+        var hyperV = OptionalStatus(() => Query(
             "Win32_OptionalFeature WHERE Name = 'Microsoft-Hyper-V-All'", "InstallState",
             row => RegistryState(row["InstallState"], "Статус недоступен", "Компонент включён", "Компонент выключен", "Компонент отсутствует")).FirstOrDefault());
         // A numeric build below 22_621 gets the fixed text without reading the registry. A build
         // that does not parse still falls through to the registry read.
-        var hypervisorSupertask = int.TryParse(build, out var buildNumber) && buildNumber < 22_621
+        var smartAppControl = int.TryParse(build, out var buildNumber) && buildNumber < 22_621
             ? "Недоступно в этой сборке"
             : OptionalStatus(() => RegistryState(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\CI\Policy", "VerifiedAndReputablePolicyState", null), "Выключено", "Включено", "Режим оценки"));
         var secureBoot = OptionalStatus(() => RegistryState(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\SecureBoot\State", "UEFISecureBootEnabled", null), "Выключено", "Включено"));
@@ -64,12 +64,12 @@ internal static class Diagnostics
 
         return new[]
         {
-            virtualizationRunning,
             memoryIntegrity,
+            virtualizationBasedSecurity,
             realtimeProtection,
             tamperProtection,
-            containerFeature,
-            hypervisorSupertask,
+            hyperV,
+            smartAppControl,
             secureBoot,
             tpm
         };
