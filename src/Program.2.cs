@@ -50,7 +50,7 @@ internal static class Diagnostics
             @"root\Microsoft\Windows\Defender").FirstOrDefault());
         var hyperV = OptionalStatus(() => Query(
             "Win32_OptionalFeature WHERE Name = 'Microsoft-Hyper-V-All'", "InstallState",
-            row => RegistryState(row["InstallState"], "Статус недоступен", "Компонент включён", "Компонент выключен", "Компонент отсутствует")).FirstOrDefault());
+            row => RegistryState(row["InstallState"], Unknown, "Компонент включён", "Компонент выключен", "Компонент отсутствует")).FirstOrDefault());
         // A numeric build below 22_621 gets the fixed text without reading the registry. A build
         // that does not parse still falls through to the registry read.
         var smartAppControl = int.TryParse(build, out var buildNumber) && buildNumber < 22_621
@@ -141,8 +141,7 @@ internal static class Diagnostics
         {
             // Each row is disposed right after read runs, so read must not keep the row for later
             // use.
-            using var managed = row;
-            result.Add(read(managed));
+            using (row) result.Add(read(row));
         }
         return result;
     }
