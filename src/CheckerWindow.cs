@@ -231,7 +231,7 @@ internal sealed class CheckerWindow : Form
                 time = DateTime.Now.ToString("HH:mm")
             });
             // This is incremented only after a report was sent successfully. Failed scans do not
-            // count, so the preview wait above only accepts a real rescan.
+            // count, so the wait in CapturePreviewAsync only accepts a real rescan.
             scanCount++;
         }
         catch (Exception error) when (error is System.Management.ManagementException or UnauthorizedAccessException or IOException or InvalidOperationException or System.Runtime.InteropServices.COMException)
